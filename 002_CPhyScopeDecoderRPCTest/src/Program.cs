@@ -230,7 +230,7 @@ namespace CPhyScopeDecoderRPCTest
             Console.ReadKey();
             // Disconnect runs on both the failed and the successful connection path, after a key
             // press.
-            client.Disconnect(true);
+            client.Disconnect();
         }
     }
 }
