@@ -142,6 +142,7 @@ namespace CPhyScopeDecoderRPCTest
 
                 // Lets do some tests with scope commands in general
                 TestScopeCommands(client);
+                TestCustomCommands(client);
 
                 Console.WriteLine("Running CPhy Scope Decoder...");
                 // Lets acquire some data with the scope
@@ -190,18 +191,18 @@ namespace CPhyScopeDecoderRPCTest
                         // decoder sits in one state; oldtemp starts at -1 so the first state read
                         // is always reported.
                         oldtemp = tmp; 
+                        LastScopeTime = DateTime.Now;
                     }
 
-                    // The timeout is measured from LastScopeTime, which is set once before the
-                    // loop and never refreshed, so this caps the whole wait at 16000 ms no matter
-                    // how often the state changes.
+                    // The timeout is measured from LastScopeTime, which is refreshed on every state
+                    // change, so this caps the wait in any one state at 16000 ms.
                     if ((DateTime.Now - LastScopeTime).TotalMilliseconds > ScopeWaitMax)
                     {
                         Console.WriteLine("Error: timeout waiting for CPhyScopeDecoder");
                         break;
                     }
-                    // Polls the decoder state every 50 ms, about 320 queries before the 16000 ms
-                    // limit is hit.
+                    // Polls the decoder state every 50 ms, about 320 queries without a state change
+                    // before the 16000 ms limit is hit.
                     Thread.Sleep(50);
                 }
 
