@@ -13,17 +13,20 @@ namespace CPhyScopeDecoderRPC.Tests
     /// </summary>
     public class ClientTests
     {
-        private static int StartStub()
+        /// <summary>
+        /// Starts a decoder stand-in on the port (0: a free one); stopping the listener ends it.
+        /// </summary>
+        internal static TcpListener StartStub(int port)
         {
-            TcpListener listener = Stub.Listen(0);
+            TcpListener listener = Stub.Listen(port);
             Task.Run(() => new Stub().Serve(listener));
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
+            return listener;
         }
 
         private static CPhyScopeDecoderRPCClient Connected()
         {
             CPhyScopeDecoderRPCClient client = new CPhyScopeDecoderRPCClient();
-            Assert.Equal(0, client.Connect("", StartStub()));
+            Assert.Equal(0, client.Connect("", ((IPEndPoint)StartStub(0).LocalEndpoint).Port));
             return client;
         }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using CPhyScopeDecoderRPC;
-using CPhyScopeDecoderStub;
 using Xunit;
 
 namespace CPhyScopeDecoderRPC.Tests
@@ -38,11 +37,10 @@ namespace CPhyScopeDecoderRPC.Tests
             string[] files = { "frame1.bmp", "frame1.csv", "test.cfg", "test.trc" };
             foreach (string file in files)
                 File.Delete(Path.Combine(AppContext.BaseDirectory, file));
-            TcpListener listener = Stub.Listen(3333);
+            TcpListener listener = ClientTests.StartStub(3333);
             string output;
             try
             {
-                Task.Run(() => new Stub().Serve(listener));
                 output = Run();
             }
             finally
