@@ -8,7 +8,8 @@ namespace CPhyScopeDecoderRPC
     /// Packs RPC arguments into a request body and reads values back out of a response body. The
     /// values follow each other with no type tags, integers little-endian: Int32 and Single take 4
     /// bytes, Double 8; a String is an Int32 byte count and its UTF-8 bytes, a byte[] an Int32
-    /// count and the bytes, an Int32[] an Int32 count and 4 bytes each.
+    /// count and the bytes, an Int32[] an Int32 count and 4 bytes each, an Int64[] or Double[] an
+    /// Int32 count and 8 bytes each.
     /// </summary>
     public static class Marshal
     {
@@ -77,6 +78,18 @@ namespace CPhyScopeDecoderRPC
                     foreach (int value in (int[])arg)
                         writer.Write(value);
                 }
+                else if (arg is long[])
+                {
+                    writer.Write(((long[])arg).Length);
+                    foreach (long value in (long[])arg)
+                        writer.Write(value);
+                }
+                else if (arg is double[])
+                {
+                    writer.Write(((double[])arg).Length);
+                    foreach (double value in (double[])arg)
+                        writer.Write(value);
+                }
                 else
                     return -1;
             }
@@ -120,6 +133,20 @@ namespace CPhyScopeDecoderRPC
                     int[] values = new int[ReadCount(reader, 4)];
                     for (int i = 0; i < values.Length; i++)
                         values[i] = reader.ReadInt32();
+                    result = values;
+                }
+                else if (type == typeof(long[]))
+                {
+                    long[] values = new long[ReadCount(reader, 8)];
+                    for (int i = 0; i < values.Length; i++)
+                        values[i] = reader.ReadInt64();
+                    result = values;
+                }
+                else if (type == typeof(double[]))
+                {
+                    double[] values = new double[ReadCount(reader, 8)];
+                    for (int i = 0; i < values.Length; i++)
+                        values[i] = reader.ReadDouble();
                     result = values;
                 }
                 else

@@ -69,23 +69,23 @@ namespace CPhyScopeDecoderRPCTest
             String sTemp = "";
             String sTemp2 = "";
 
-            // Testing integer array output
+            // Testing integer and double array output
             Int32[] arInt32 = new Int32[3] { 1, 2, 3 };
             PE(client.RPCCmd<Int32[]>(CPSDRPC.CS_SET_INT32, arInt32, ref sTemp, ref sTemp2));
-            Int32[] arInt64 = new Int32[3] { 4, 5, 6 };
-            PE(client.RPCCmd<Int32[]>(CPSDRPC.CS_SET_INT64, arInt64, ref sTemp, ref sTemp2));
-            Int32[] arDouble = new Int32[3] { 7, 8, 9 };
-            PE(client.RPCCmd<Int32[]>(CPSDRPC.CS_SET_REAL64, arDouble, ref sTemp, ref sTemp2));
+            Int64[] arInt64 = new Int64[3] { 4, 5, 6 };
+            PE(client.RPCCmd<Int64[]>(CPSDRPC.CS_SET_INT64, arInt64, ref sTemp, ref sTemp2));
+            Double[] arDouble = new Double[3] { 7, 8, 9 };
+            PE(client.RPCCmd<Double[]>(CPSDRPC.CS_SET_REAL64, arDouble, ref sTemp, ref sTemp2));
 
-            // Testing integer array input
+            // Testing integer and double array input
             Int32[] arInt32Test = new Int32[0];
             // Each query starts from an empty array and receives its result through the ref
             // argument.
             PE(client.RPCQuery<Int32[]>(CPSDRPC.CS_GET_INT32, ref arInt32Test, ref sTemp, ref sTemp2));
-            Int32[] arInt64Test = new Int32[0];
-            PE(client.RPCQuery<Int32[]>(CPSDRPC.CS_GET_INT64, ref arInt64Test, ref sTemp, ref sTemp2));
-            Int32[] arDoubleTest = new Int32[0];
-            PE(client.RPCQuery<Int32[]>(CPSDRPC.CS_FREQ, ref arDoubleTest, ref sTemp, ref sTemp2));
+            Int64[] arInt64Test = new Int64[0];
+            PE(client.RPCQuery<Int64[]>(CPSDRPC.CS_GET_INT64, ref arInt64Test, ref sTemp, ref sTemp2));
+            Double[] arDoubleTest = new Double[0];
+            PE(client.RPCQuery<Double[]>(CPSDRPC.CS_FREQ, ref arDoubleTest, ref sTemp, ref sTemp2));
 
             return 0;
         }

@@ -125,10 +125,10 @@ namespace CPhyScopeDecoderStub
                     Marshal.MarshalArgs(this.Setting<int[]>(CPSDRPC.CS_SET_INT32), out payload);
                     return 0;
                 case CPSDRPC.CS_GET_INT64:
-                    Marshal.MarshalArgs(this.Setting<int[]>(CPSDRPC.CS_SET_INT64), out payload);
+                    Marshal.MarshalArgs(this.Setting<long[]>(CPSDRPC.CS_SET_INT64), out payload);
                     return 0;
                 case CPSDRPC.CS_FREQ:
-                    Marshal.MarshalArgs(this.Setting<int[]>(CPSDRPC.CS_SET_REAL64), out payload);
+                    Marshal.MarshalArgs(this.Setting<double[]>(CPSDRPC.CS_SET_REAL64), out payload);
                     return 0;
 
                 case CPSDRPC.CPSD_ENABLE_ACQUIRE:
