@@ -102,7 +102,7 @@ namespace CPhyScopeDecoderRPCTest
             rc = PE(client.RPCCmd<Double>(CPSDRPC.CPSD_FastAcq_Samplerate, 1.01e8, ref sRC1, ref sRC2));
             Int32 nFastAcqDCFifoCounts = client.RPCCmd(CPSDRPC.CPSD_FSdaisychainAcquired, ref sRC1, ref sRC2);
             Double scope_samplerate = 0.0;
-            rc = client.RPCQuery<Double>(177, ref scope_samplerate, ref sRC1, ref sRC2);
+            rc = client.RPCQuery<Double>(CPSDRPC.CPSD_QuerySamplerate, ref scope_samplerate, ref sRC1, ref sRC2);
 
             // REGULAR ACQ MODE
             rc = PE(client.RPCCmd<Int32>(CPSDRPC.CPSD_HorizScale, 50, ref sRC1, ref sRC2));
