@@ -122,7 +122,6 @@ namespace CPhyScopeDecoderRPCTest
         static void Main(string[] args)
         {
             Int32 rc;
-            byte[] data = null;
             String RC1 = "", RC2 = "";
             
             String sPath = Application.StartupPath + "\\";
@@ -148,7 +147,6 @@ namespace CPhyScopeDecoderRPCTest
                 // Lets acquire some data with the scope
                 PE(client.RPCCmd(CPhyScopeDecoderRPC.CPSDRPC.CPSD_ENABLE_ACQUIRE, ref RC1, ref RC2));
                 DateTime LastScopeTime = DateTime.Now;
-                DateTime StartTime = DateTime.Now;
                 Int32 tmp = 0, oldtemp = -1;
                 Int32 ScopeWaitMax = 16000;
                 Boolean bAvailable = false;
