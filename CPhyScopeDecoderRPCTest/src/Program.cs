@@ -147,48 +147,48 @@ namespace CPhyScopeDecoderRPCTest
                 // Lets acquire some data with the scope
                 PE(client.RPCCmd(CPhyScopeDecoderRPC.CPSDRPC.CPSD_ENABLE_ACQUIRE, ref RC1, ref RC2));
                 DateTime LastScopeTime = DateTime.Now;
-                Int32 tmp = 0, oldtemp = -1;
+                Int32 nState = 0, nOldState = -1;
                 Int32 ScopeWaitMax = 16000;
                 Boolean bAvailable = false;
                 while (true)
                 {
-                    tmp = client.RPCCmd(CPhyScopeDecoderRPC.CPSDRPC.CPSD_CPSDSTATE, ref RC1, ref RC2);
+                    nState = client.RPCCmd(CPhyScopeDecoderRPC.CPSDRPC.CPSD_CPSDSTATE, ref RC1, ref RC2);
 
-                    if (tmp != oldtemp)
+                    if (nState != nOldState)
                     {
                         // States not matched below keep the loop polling silently; only AVAIL, the
                         // two error states or the local timeout end it, and only AVAIL sets
                         // bAvailable.
-                        if (tmp == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_WAIT_ACQUIRE)
+                        if (nState == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_WAIT_ACQUIRE)
                             Console.WriteLine("Waiting for scope acquisition...");
-                        else if (tmp == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_UPLOAD)
+                        else if (nState == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_UPLOAD)
                         {
                             Console.WriteLine("Acquisition complete.  Uploading data from scope...");
                         }
-                        else if (tmp == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_DISASM)
+                        else if (nState == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_DISASM)
                         {
                             Console.WriteLine("Upload complete. Waiting for disassembly...");
                         }
-                        else if (tmp == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_AVAIL)
+                        else if (nState == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_AVAIL)
                         {
                             Console.WriteLine("Done.");
                             bAvailable = true;
                             break;
                         }
-                        else if (tmp == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_ERROR_SCOPE)
+                        else if (nState == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_ERROR_SCOPE)
                         {
                             Console.WriteLine("Error: CPhyScopeDecoder declared an error acquiring data from scope.");
                             break;
                         }
-                        else if (tmp == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_ERROR_TIMEOUT)
+                        else if (nState == CPhyScopeDecoderRPC.CPSDRPC.CPSD_STATE_ERROR_TIMEOUT)
                         {
                             Console.WriteLine("Error: CPhyScopeDecoder declared timeout waiting for scope.");
                             break;
                         }
                         // Only a changed state is printed, so each message appears once while the
-                        // decoder sits in one state; oldtemp starts at -1 so the first state read
+                        // decoder sits in one state; nOldState starts at -1 so the first state read
                         // is always reported.
-                        oldtemp = tmp; 
+                        nOldState = nState; 
                         LastScopeTime = DateTime.Now;
                     }
 
