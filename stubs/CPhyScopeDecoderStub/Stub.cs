@@ -1,7 +1,7 @@
 // A stand-in for the C-PHY scope decoder program, the RPC server that drives a real oscilloscope
 // and that these machines lack. It is not the decoder: it keeps its settings and a small synthetic
 // trace in memory and answers the commands of CPSDRPC from them, so that the library and
-// CPhyScopeDecoderRPCTest can run their jobs. Start it with an optional port (default 3333).
+// CPhyScopeDecoderRPCTest can run against it. Start it with an optional port (default 3333).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -9,7 +9,7 @@ using Xunit;
 namespace CPhyScopeDecoderRPC.Tests
 {
     /// <summary>
-    /// The library's jobs, each against its own decoder stand-in on a free port.
+    /// The library's commands and queries, each test against its own decoder stand-in on a free port.
     /// </summary>
     public class ClientTests
     {
